@@ -186,4 +186,124 @@ namespace RecycleCore
             return a.m_customData == null || a.m_customData.All(pair => b.m_customData != null && b.m_customData.TryGetValue(pair.Key, out string value) && value == pair.Value);
         }
     }
+
+    internal static class SourceAccess
+    {
+        private static readonly AccessTools.FieldRef<InventoryGui, Container> CurrentContainer = AccessTools.FieldRefAccess<InventoryGui, Container>("m_currentContainer");
+        internal static Container OpenContainer => InventoryGui.instance ? CurrentContainer(InventoryGui.instance) : null;
+
+        internal static bool CanUse(Inventory inventory)
+        {
+            if (inventory == null || Player.m_localPlayer == null) return false;
+            var container = OpenContainer;
+            return inventory == Player.m_localPlayer.GetInventory() || container && inventory == container.GetInventory();
+        }
+    }
+
+    internal sealed class InventoryTransaction
+    {
+        private readonly Inventory inventory;
+        private readonly InventorySnapshot snapshot;
+        private readonly List<(ItemDrop.ItemData Stack, int Amount)> changes = new List<(ItemDrop.ItemData, int)>();
+        private readonly List<(ItemDrop.ItemData Template, Vector2i Cell, int Amount)> added = new List<(ItemDrop.ItemData, Vector2i, int)>();
+
+        private InventoryTransaction(Inventory inventory, InventorySnapshot snapshot) { this.inventory = inventory; this.snapshot = snapshot; }
+
+        internal static bool TryPrepare(RecyclePlan plan, bool delete, out InventoryTransaction transaction) =>
+            TryPrepare(plan.Inventory, plan.Snapshot, new[] { (plan.Item, delete ? plan.Requested : plan.Consumed) }, delete ? new List<ReturnItem>() : plan.Returns, out transaction);
+
+        internal static bool TryPrepare(Inventory inventory, InventorySnapshot snapshot, IEnumerable<(ItemDrop.ItemData Item, int Amount)> taken, List<ReturnItem> returns, out InventoryTransaction transaction)
+        {
+            transaction = new InventoryTransaction(inventory, snapshot);
+            var stacks = inventory.GetAllItems().ToDictionary(i => i, i => i.m_stack);
+            foreach (var (item, amount) in taken) { stacks[item] -= amount; transaction.changes.Add((item, -amount)); }
+            var used = new HashSet<Vector2i>(stacks.Where(s => s.Value > 0).Select(s => s.Key.m_gridPos));
+            foreach (var returned in returns)
+            {
+                var template = returned.Template;
+                int left = returned.Amount, max = template.m_shared.m_maxStackSize;
+                foreach (var stack in stacks.Keys.Where(i => stacks[i] > 0 && i.m_shared.m_name == template.m_shared.m_name && i.m_quality == template.m_quality && i.m_worldLevel == template.m_worldLevel).ToList())
+                {
+                    int amount = Math.Min(left, max - stacks[stack]);
+                    if (amount <= 0) continue;
+                    stacks[stack] += amount; left -= amount; transaction.changes.Add((stack, amount));
+                }
+                for (int y = 0; y < inventory.GetHeight() && left > 0; y++)
+                    for (int x = 0; x < inventory.GetWidth() && left > 0; x++)
+                    {
+                        if (!used.Add(new Vector2i(x, y))) continue;
+                        int amount = Math.Min(left, max);
+                        left -= amount; transaction.added.Add((template, new Vector2i(x, y), amount));
+                    }
+                if (left > 0) return false;
+            }
+            return true;
+        }
+
+        internal bool Commit()
+        {
+            if (!snapshot.Matches(inventory)) return false;
+            var items = inventory.GetAllItems();
+            foreach (var (stack, amount) in changes) stack.m_stack += amount;
+            items.RemoveAll(i => i.m_stack <= 0);
+            foreach (var (template, cell, amount) in added)
+            {
+                var stack = Recycling.Clone(template);
+                stack.m_stack = amount; stack.m_gridPos = cell;
+                items.Add(stack);
+            }
+            Recycling.Notify(inventory);
+            return true;
+        }
+    }
+
+    internal sealed class BatchPlan
+    {
+        internal Inventory Inventory;
+        internal InventorySnapshot Snapshot;
+        internal int Consumed, Remaining;
+        internal string Blocked = "";
+        internal readonly List<RecyclePlan> Items = new List<RecyclePlan>();
+        internal readonly List<ReturnItem> Returns = new List<ReturnItem>();
+        internal bool CanRecycle => Blocked.Length == 0 && Items.Count > 0 && Returns.Count > 0;
+    }
+
+    internal static class BatchRecycling
+    {
+        internal static BatchPlan Plan(Inventory inventory, HashSet<ItemDrop.ItemData> selected)
+        {
+            var batch = new BatchPlan { Inventory = inventory, Snapshot = new InventorySnapshot(inventory) };
+            foreach (var item in inventory.GetAllItems().Where(selected.Contains).ToList())
+            {
+                var plan = Recycling.Plan(inventory, item, item.m_stack, false);
+                if (!plan.CanRecycle) batch.Blocked = plan.Blocked.Length > 0 ? plan.Blocked : plan.Unavailable;
+                batch.Items.Add(plan); batch.Consumed += plan.Consumed; batch.Remaining += plan.Remaining;
+                foreach (var returned in plan.Returns)
+                {
+                    var same = batch.Returns.FirstOrDefault(r => r.Template.m_dropPrefab == returned.Template.m_dropPrefab);
+                    if (same != null) same.Amount += returned.Amount;
+                    else batch.Returns.Add(new ReturnItem { Template = returned.Template, Amount = returned.Amount });
+                }
+            }
+            if (batch.CanRecycle && !Prepare(batch, out _)) batch.Blocked = Text.Get("no_space");
+            return batch;
+        }
+
+        internal static bool Execute(BatchPlan original, out string message)
+        {
+            message = Text.Get("stale");
+            if (!original.Snapshot.Matches(original.Inventory) || !SourceAccess.CanUse(original.Inventory)) return false;
+            var plan = Plan(original.Inventory, new HashSet<ItemDrop.ItemData>(original.Items.Select(p => p.Item)));
+            if (plan.Blocked.Length > 0) { message = plan.Blocked; return false; }
+            if (!plan.CanRecycle || plan.Items.Count != original.Items.Count || plan.Consumed != original.Consumed || plan.Returns.Count != original.Returns.Count) return false;
+            for (int i = 0; i < plan.Returns.Count; i++)
+                if (plan.Returns[i].Amount != original.Returns[i].Amount || plan.Returns[i].Template.m_dropPrefab != original.Returns[i].Template.m_dropPrefab) return false;
+            if (!Prepare(plan, out var transaction) || !transaction.Commit()) return false;
+            message = Text.Get("batch_done", plan.Items.Count, plan.Consumed);
+            return true;
+        }
+
+        private static bool Prepare(BatchPlan batch, out InventoryTransaction transaction) =>
+            InventoryTransaction.TryPrepare(batch.Inventory, batch.Snapshot, batch.Items.Select(p => (p.Item, p.Consumed)), batch.Returns, out transaction);
+    }
 }

@@ -1,0 +1,9 @@
+// Stand-in for HarmonyX's Harmony.UnpatchSelf (the Harmony that BepInEx ships), which Lib.Harmony lacks:
+// it hands on to Lib.Harmony's UnpatchAll for this instance's own id.
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
