@@ -19,7 +19,6 @@ namespace UnityEngine
         public static void Destroy(Object value)
         {
             if (!value) return;
-            if (value is Component component) { component.gameObject.components.Remove(component); component.Release(); return; }
             var gameObject = (GameObject)value;
             gameObject.transform.SetParent(null, false);
             gameObject.Release();
