@@ -28,7 +28,7 @@ namespace RecycleCore
         private RectTransform rewards;
         private readonly HashSet<ItemDrop.ItemData> selected = new HashSet<ItemDrop.ItemData>();
         private List<RecyclePlan> candidates = new List<RecyclePlan>();
-        private readonly Dictionary<ItemDrop.ItemData, (Image, TMP_Text)> rowViews = new Dictionary<ItemDrop.ItemData, (Image, TMP_Text)>();
+        private readonly Dictionary<ItemDrop.ItemData, (Image Background, TMP_Text Mark)> rowViews = new Dictionary<ItemDrop.ItemData, (Image Background, TMP_Text Mark)>();
         private Inventory batchInventory;
         private BatchPlan batch;
         private RectTransform rows, batchRewards;
@@ -106,7 +106,7 @@ namespace RecycleCore
             {
                 var candidate = candidates[index];
                 var item = candidate.Item;
-                var row = MakeButton(rows, "SelectItem_" + index, 0, index * 78, 528, 72, "", Surface, () => { confirming = false; if (!selected.Add(item)) selected.Remove(item); RefreshBatch(); }, out var row2);
+                var row = MakeButton(rows, "SelectItem_" + index, 0, index * 78, 528, 72, "", Surface, () => { confirming = false; if (!selected.Add(item)) selected.Remove(item); RefreshBatch(); }, out _);
                 row.interactable = candidate.CanRecycle;
                 var check = Label(row.transform, "Selected", 9, 20, 28, 32, "○", 22, Muted);
                 var icon = Box(row.transform, "Icon", 43, 13, 46, 46, Color.white).GetComponent<Image>(); icon.sprite = item.GetIcon(); icon.preserveAspect = true; icon.raycastTarget = false;
@@ -117,7 +117,7 @@ namespace RecycleCore
                     try
                     {
                         if (batch == null || !batch.Snapshot.Matches(batchInventory) || !SourceAccess.CanUse(batchInventory)) { Close(); Plugin.Message(Text.Get("stale")); return; }
-                        var owner = batchInventory; Recycling.ToggleProtection(owner, item); OpenBatch(owner);
+                        var source = batchInventory; Recycling.ToggleProtection(source, item); OpenBatch(source);
                     }
                     catch (Exception ex) { Plugin.Log.LogError(ex); Close(); }
                 }, out var protectMark); protectMark.color = Accent;
@@ -133,12 +133,12 @@ namespace RecycleCore
                 if (batchInventory == null) return;
                 if (batch != null && !batch.Snapshot.Matches(batchInventory)) { Close(); Plugin.Message(Text.Get("stale")); return; }
                 batch = BatchRecycling.Plan(batchInventory, selected);
-                foreach (var candidate in rowViews)
+                foreach (var view in rowViews)
                 {
-                    bool active = selected.Contains(candidate.Key);
-                    candidate.Value.Item1.color = active ? new Color(.1f, .27f, .28f) : Surface;
-                    candidate.Value.Item2.text = active ? "✓" : "○";
-                    candidate.Value.Item2.color = active ? Accent : Muted;
+                    bool active = selected.Contains(view.Key);
+                    view.Value.Background.color = active ? new Color(.1f, .27f, .28f) : Surface;
+                    view.Value.Mark.text = active ? "✓" : "○";
+                    view.Value.Mark.color = active ? Accent : Muted;
                 }
                 foreach (Transform child in batchRewards) { child.gameObject.SetActive(false); UnityEngine.Object.Destroy(child.gameObject); }
                 batchRewards.sizeDelta = new Vector2(476, Math.Max(296, batch.Returns.Count * 49 + 12));
