@@ -76,7 +76,7 @@ namespace RecycleCore
             window = new RecycleWindow(this);
             harmony = new Harmony(Guid);
             harmony.CreateClassProcessor(typeof(InventoryHooks)).Patch();
-            Logger.LogInfo("RecycleCore 1.1.0 loaded. Based on RecyclePlus by IxriNor. Preview, protection and RU/EN enabled.");
+            Logger.LogInfo($"{Name} {Version} loaded. Based on RecyclePlus by IxriNor. Preview, protection and RU/EN enabled.");
         }
 
         private ConfigEntry<T> Synced<T>(string group, string key, T value, ConfigDescription description)

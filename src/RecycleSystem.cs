@@ -73,9 +73,7 @@ namespace RecycleCore
         {
             if (IsProtected(item)) return Text.Get("protected");
             if (item.m_equipped) return Text.Get("equipped");
-            bool quest = false;
-            if (QuestField?.GetValue(item.m_shared) is bool isQuest) quest |= isQuest;
-            if (quest) return Text.Get("quest");
+            if (QuestField?.GetValue(item.m_shared) is true) return Text.Get("quest");
             if (playerInventory && Plugin.ProtectHotbar.Value && item.m_gridPos.y == 0) return Text.Get("hotbar");
             string prefab = item.m_dropPrefab ? item.m_dropPrefab.name : "";
             if (Plugin.ExcludedItems.Value.Split(',').Select(x => x.Trim()).Any(x => x.Length > 0 && (x.Equals(prefab, StringComparison.OrdinalIgnoreCase) || x == item.m_shared.m_name))) return Text.Get("blocked");
